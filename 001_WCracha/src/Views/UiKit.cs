@@ -53,9 +53,11 @@ public static class UiKit
 
     // ---- Botões -----------------------------------------------------------
 
-    public static Button Btn(string text, Action click, string? tip = null, bool primary = false, bool danger = false)
+    public static Button Btn(string text, Action click, string? tip = null, bool primary = false, bool danger = false, bool wide = false)
     {
         var b = new Button { Content = text, Padding = new Thickness(12, 6), CornerRadius = new CornerRadius(6), Cursor = new Avalonia.Input.Cursor(Avalonia.Input.StandardCursorType.Hand) };
+        // wide ocupa toda a largura do painel
+        if (wide) b.HorizontalAlignment = HorizontalAlignment.Stretch;
         if (primary)
         {
             b.Background = new SolidColorBrush(Accent);

@@ -1,0 +1,137 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using WCracha.Models;
+using WCracha.Services;
+using WCracha.Views;
+using Xunit;
+
+namespace WCracha.Tests;
+
+// Janela principal, editor de modelos e cadastro de pessoas, pela plataforma headless.
+public class TelasTests
+{
+    static TelasTests() { Storage.Init(); Db.Init(); }
+
+    static T Campo<T>(object o, string nome) =>
+        (T)o.GetType().GetField(nome, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;
+
+    static Button Botao(ILogical raiz, string texto) =>
+        raiz.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == texto);
+
+    static void Clicar(Button b) { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); Dispatcher.UIThread.RunJobs(); }
+
+    static Window Abrir(Control c) { var w = new Window { Content = c, Width = 1380, Height = 860 }; w.Show(); Dispatcher.UIThread.RunJobs(); return w; }
+
+    // Responde "sim" (botão com o texto dado) ao diálogo aberto sobre a janela.
+    static void Confirmar(Window w, string sim)
+    {
+        Dispatcher.UIThread.RunJobs();
+        Clicar(Botao(w.OwnedWindows.Last(), sim));
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_troca_paginas_e_com_licenca_vencida_so_abre_Sobre()
+    {
+        File.Delete(Path.Combine(Storage.Root, "licenca.json"));
+        var w = new MainWindow(); w.Show();
+        Assert.IsType<PeopleView>(w.Host.Content);
+        w.NavDesign.IsChecked = true;
+        Assert.IsType<DesignerView>(w.Host.Content);
+        w.NavPrint.IsChecked = true;
+        Assert.IsType<PrintView>(w.Host.Content);
+        w.NavAbout.IsChecked = true;
+        Assert.IsType<SobreView>(w.Host.Content);
+        w.Close();
+
+        ServicosTests.DataVista(new DateTime(2031, 1, 1));
+        var v = new MainWindow(); v.Show();
+        Assert.IsType<SobreView>(v.Host.Content);
+        Assert.True(v.Banner.IsVisible);
+        v.NavDesign.IsChecked = true;
+        Assert.IsType<SobreView>(v.Host.Content);
+        Assert.True(v.NavAbout.IsChecked);
+        v.Close();
+        File.Delete(Path.Combine(Storage.Root, "licenca.json"));
+        Licenca.Carregar();
+    }
+
+    [AvaloniaFact]
+    public void Editor_adiciona_move_desfaz_refaz_e_salva_sozinho()
+    {
+        var d = new DesignerView();
+        var w = Abrir(d);
+        var t = Campo<BadgeTemplate>(d, "_t");
+        var n = t.Front.Elements.Count;
+        Clicar(Botao(d, "▭  Retângulo"));
+        Assert.Equal(n + 1, t.Front.Elements.Count);
+        var el = t.Front.Elements[^1];
+        Assert.Equal(ElementKind.Rectangle, el.Kind);
+        var x = el.X;
+        d.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Right });
+        Assert.Equal(x + 0.5, el.X);
+        d.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Z, KeyModifiers = KeyModifiers.Control });
+        Assert.Equal(x, t.Front.Elements[^1].X);
+        d.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Z, KeyModifiers = KeyModifiers.Control });
+        Assert.Equal(n, t.Front.Elements.Count);
+        d.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Y, KeyModifiers = KeyModifiers.Control });
+        Assert.Equal(n + 1, t.Front.Elements.Count);
+        // salvamento automático 900 ms depois da última edição
+        var fim = DateTime.Now.AddSeconds(3);
+        while (DateTime.Now < fim) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(50); }
+        var gravado = Storage.LoadTemplates().Single(x => x.FilePath == t.FilePath);
+        Assert.Equal(n + 1, gravado.Front.Elements.Count);
+        Clicar(Botao(d, "🗑"));
+        fim = DateTime.Now.AddSeconds(2);
+        while (DateTime.Now < fim) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(50); }
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Editor_novo_duplica_e_exclui_modelo()
+    {
+        var d = new DesignerView();
+        var w = Abrir(d);
+        var antes = Storage.LoadTemplates().Count;
+        Clicar(Botao(d, "＋"));
+        var novo = Campo<BadgeTemplate>(d, "_t");
+        Assert.StartsWith("Novo modelo", novo.Name);
+        Clicar(Botao(d, "Duplicar"));
+        var copia = Campo<BadgeTemplate>(d, "_t");
+        Assert.Equal(novo.Name + " (cópia)", copia.Name);
+        Assert.Equal(antes + 2, Storage.LoadTemplates().Count);
+        Clicar(Botao(d, "Excluir"));
+        Confirmar(w, "Excluir");
+        Assert.False(File.Exists(copia.FilePath));
+        Assert.NotSame(copia, Campo<BadgeTemplate>(d, "_t"));
+        Storage.Delete(novo);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void Pessoas_exige_nome_grava_e_exclui_com_confirmacao()
+    {
+        var v = new PeopleView();
+        var w = Abrir(v);
+        Clicar(Botao(v, "＋ Nova pessoa"));
+        Clicar(Botao(v, "Salvar"));
+        Assert.Equal("Informe o nome.", Campo<TextBlock>(v, "_msg").Text);
+        Campo<TextBox>(v, "_nome").Text = "Teste da Tela";
+        Campo<TextBox>(v, "_nasc").Text = "31/02/2000"; // data inválida: marca a caixa
+        Assert.NotNull(Campo<TextBox>(v, "_nasc").Background);
+        Campo<TextBox>(v, "_nasc").Text = "15/03/2000";
+        Clicar(Botao(v, "Salvar"));
+        var p = Db.List().Single(x => x.Nome == "Teste da Tela");
+        Assert.Equal(new DateTime(2000, 3, 15), p.DataNasc);
+        Campo<TextBox>(v, "_search").Text = "tela";
+        Assert.Equal("1 pessoa(s)", Campo<TextBlock>(v, "_count").Text);
+        Clicar(Botao(v, "Excluir"));
+        Confirmar(w, "Excluir");
+        Assert.False(Db.Exists(p.Id));
+        w.Close();
+    }
+}
