@@ -81,7 +81,7 @@ public static class BadgeRenderer
     public static string Fill(string text, Person p) => FieldRx.Replace(text, m => m.Groups[1].Value switch
     {
         "NOME" => p.Nome,
-        "PRIMEIRO_NOME" => p.PrimeiroNome != "" ? p.PrimeiroNome : p.Nome.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var first, ..] ? first : "",
+        "PRIMEIRO_NOME" => !string.IsNullOrWhiteSpace(p.PrimeiroNome) ? p.PrimeiroNome : p.Nome.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var first, ..] ? first : "",
         "CARGO_FUNCAO" => p.CargoFuncao,
         "SETOR" => p.Setor,
         "DATA_ADMISSAO" => Date(p.DataAdmissao),
@@ -91,7 +91,7 @@ public static class BadgeRenderer
         "PAI" => p.Pai,
         "MAE" => p.Mae,
         "VALIDADE" => Date(p.Validade),
-        "CODBARRA" => p.CodBarra != "" ? p.CodBarra : p.Id.ToString(CultureInfo.InvariantCulture),
+        "CODBARRA" => !string.IsNullOrWhiteSpace(p.CodBarra) ? p.CodBarra : p.Id.ToString(CultureInfo.InvariantCulture),
         "ID" => p.Id.ToString(CultureInfo.InvariantCulture),
         _ => m.Value
     });

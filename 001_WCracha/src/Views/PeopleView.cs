@@ -38,7 +38,7 @@ public class PeopleView : UserControl
     /// handlers return early while it is set, so filling a control is not treated as an edit.
     /// </summary>
     private bool _loading;
-    private readonly TextBox _search = new() { PlaceholderText = "Buscar por nome, CPF, RG, setor, cargo…" };
+    private readonly TextBox _search = new() { Watermark = "Buscar por nome, CPF, RG, setor, cargo…" };
     private readonly ListBox _list = new();
     private readonly StackPanel _form = new() { Spacing = 2 };
     private readonly BadgeView _preview = new() { Width = 216, Height = 342, Rounded = true };
@@ -165,7 +165,7 @@ public class PeopleView : UserControl
     // --- helpers de campo ---
     private TextBox Field(string label, Action<string> set, Func<string> get, out TextBox box, string? watermark = null)
     {
-        box = new TextBox { PlaceholderText = watermark };
+        box = new TextBox { Watermark = watermark };
         var b = box;
         // Each change copies the text into the record and refreshes the preview. Null text is
         // stored as an empty string.
@@ -179,7 +179,7 @@ public class PeopleView : UserControl
     /// </summary>
     private TextBox DateField(Action<DateTime?> set, out TextBox tb)
     {
-        tb = new TextBox { PlaceholderText = "dd/mm/aaaa", MaxLength = 10 };
+        tb = new TextBox { Watermark = "dd/mm/aaaa", MaxLength = 10 };
         var t = tb;
         t.TextChanged += (_, _) =>
         {

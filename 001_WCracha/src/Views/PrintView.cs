@@ -51,7 +51,7 @@ public class PrintView : UserControl
     {
         // Toggle mode makes each click add or remove one item without clearing the others.
         _list=new ListBox{SelectionMode=SelectionMode.Multiple|SelectionMode.Toggle};
-        _search=new TextBox{PlaceholderText="Filtrar…"};
+        _search=new TextBox{Watermark="Filtrar…"};
         _tplBox=new ComboBox{HorizontalAlignment=HorizontalAlignment.Stretch};
         _layoutBox=new ComboBox{HorizontalAlignment=HorizontalAlignment.Stretch};
         _withBack=new CheckBox{Content="Incluir o verso",IsChecked=true};

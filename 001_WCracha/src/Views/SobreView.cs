@@ -30,7 +30,7 @@ public class SobreView : UserControl {
     /// emptied only after a successful apply.
     /// </summary>
     private readonly TextBox _token = new() {
-        PlaceholderText = "Cole aqui a nova licença enviada pelo desenvolvedor",
+        Watermark = "Cole aqui a nova licença enviada pelo desenvolvedor",
         AcceptsReturn = true,
         TextWrapping = TextWrapping.Wrap,
         MinHeight = 90,

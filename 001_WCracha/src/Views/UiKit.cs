@@ -143,7 +143,7 @@ public static class UiKit
     public static Control ColorField(string value, Action<string> changed)
     {
         var swatch = new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(5), BorderBrush = new SolidColorBrush(Line), BorderThickness = new Thickness(1) };
-        var hex = new TextBox { Text = value, PlaceholderText = "#RRGGBB", MinWidth = 90 };
+        var hex = new TextBox { Text = value, Watermark = "#RRGGBB", MinWidth = 90 };
         // This runs on every keystroke before validation, so the swatch follows the raw text even
         // while it is not yet a colour.
         void Refresh() => swatch.Background = BadgeRenderer.Brush(hex.Text ?? "");

@@ -63,8 +63,10 @@ public sealed partial class PipeWireCaptureDevice : CaptureDevice
         // them but leaves the connection null.
         ct.ThrowIfCancellationRequested();
 
-        connection = await PipeWireConnection.OpenAsync(ct).
+        // The connection is opened the way the camera was found, directly or through the portal.
+        connection = await PipeWireConnection.OpenAsync(camera.UsePortal, ct).
             ConfigureAwait(false);
+        connection.Disconnected += OnDisconnected;
     }
 
     protected override async Task<CaptureDeviceControl[]?> OnGetControlsAsync(

@@ -1,6 +1,6 @@
 /*
- * Holds one parsed capture format: the media subtype and raw format code that CreateFormat writes
- * back, plus its VideoCharacteristics.
+ * Holds one parsed capture format: the media subtype and raw format code that
+ * CreateFormatParameters writes back, plus its VideoCharacteristics.
  */
 namespace FlashCap.Internal.PipeWire
 {

@@ -2,8 +2,8 @@
  * Reads format objects copied from native memory, expands their size and rate choices into
  * concrete capture formats, and builds the format and buffer objects sent back. Parse gets a
  * key-to-Choice map from ReadProperties. For each supported pixel format, it uses Expand to pair
- * every allowed size with every allowed rate, then drops duplicates. CreateFormat writes the same
- * keys that Parse reads, through BuildObject.
+ * every allowed size with every allowed rate, then drops duplicates. CreateFormatParameters writes
+ * the same keys that Parse reads, through BuildObject.
  */
 #pragma warning disable CA1031
 
@@ -292,7 +292,7 @@ namespace FlashCap.Internal.PipeWire
             return result;
         }
 
-        internal static byte[] CreateFormat(PipeWireFormat format)
+        internal static byte[] CreateFormatParameters(PipeWireFormat format)
         {
             var characteristics = format.Characteristics;
             var properties = new List<Property>

@@ -13,6 +13,11 @@ internal sealed class PipeWireCamera
     internal readonly string Description;
     internal readonly PipeWireFormat[] Formats;
     internal readonly bool UsePortal;
+    /// <summary>
+    /// The target.object a portal camera's stream is aimed at first: its node name, which the
+    /// portal's remote shows as the direct one does. Null for direct cameras.
+    /// </summary>
+    internal string? PortalTarget => UsePortal ? NodeName : null;
 
     internal PipeWireCamera(
         string serial,

@@ -709,10 +709,10 @@ internal sealed class PipeWireConnection : IDisposable
                 };
 
                 StreamProcessCallback onProcess = _ => Process();
-                // Table positions map to stream events: the second slot is state, the fourth is
-                // parameter change and the seventh is process.
+                // Table positions map to stream events (pw_stream_events after its version): the
+                // second slot is state, the fifth is parameter change and the eighth is process.
                 AddStreamListener(current, streamListeners.Hook(), streamListeners.Events(
-                    0, streamListeners.Callback(onState), 0,
+                    0, streamListeners.Callback(onState), 0, 0,
                     streamListeners.Callback(onParameter), 0, 0, streamListeners.Callback(onProcess), 0));
                 // Only the requested format is offered for negotiation.
                 UpdateParameters(current, PipeWireFormats.CreateFormatParameters(format));
@@ -735,6 +735,32 @@ internal sealed class PipeWireConnection : IDisposable
         // Called from both the state and format callbacks, since either may arrive last.
         // TrySetResult makes repeated calls harmless.
         if (streaming && formatReady) streamReady?.TrySetResult(true);
+    }
+
+    //============================================================================
+    // Creates a capture stream aimed at one node and connects it.
+    //============================================================================
+    private nint CreateStream(string name, NodeTarget target, uint flags)
+    {
+        // Zero means the stream could not be set up for this target, so StartAsync can try
+        // another one.
+        nint properties = pw_properties_new(0);
+        if (properties == 0) return 0;
+        pw_properties_set(properties, "media.type", "Video");
+        pw_properties_set(properties, "media.category", "Capture");
+        pw_properties_set(properties, "media.role", "Camera");
+        pw_properties_set(properties, "target.object", target.Value);
+        // pw_stream_new takes the properties over and frees them itself when it fails.
+        nint created = pw_stream_new(core, name, properties);
+        if (created == 0) return 0;
+        // No format is offered here: StartAsync sends the requested one before it activates the
+        // stream.
+        if (pw_stream_connect(created, PW_DIRECTION_INPUT, PW_ID_ANY, flags, [], 0) < 0)
+        {
+            pw_stream_destroy(created);
+            return 0;
+        }
+        return created;
     }
 
     //============================================================================

@@ -17,6 +17,33 @@ internal static class PipeWireNative
     private const string Library = "libpipewire-0.3.so.0";
     internal const uint ReadExecute = 320;   // PW_PERM_READ | X
 
+    // Values from the PipeWire 0.3 and SPA 0.2 headers (pipewire/core.h, permission.h, node.h,
+    // stream.h; spa/param/param.h, spa/buffer/buffer.h).
+    internal const uint PW_ID_CORE = 0;
+    internal const uint PW_ID_ANY = 0xffffffff;
+    internal const uint PW_PERM_READ = 0x100;     // 0400
+    internal const uint PW_PERM_EXECUTE = 0x40;   // 0100
+    internal const string PW_TYPE_INTERFACE_Node = "PipeWire:Interface:Node";
+    internal const int PW_STREAM_STATE_STREAMING = 3;
+    internal const int PW_DIRECTION_INPUT = 0;
+    internal const uint PW_STREAM_FLAG_AUTOCONNECT = 1 << 0;
+    internal const uint PW_STREAM_FLAG_INACTIVE = 1 << 1;
+    internal const uint PW_STREAM_FLAG_MAP_BUFFERS = 1 << 2;
+    internal const uint SPA_PARAM_PropInfo = 1;
+    internal const uint SPA_PARAM_Props = 2;
+    internal const uint SPA_PARAM_EnumFormat = 3;
+    internal const uint SPA_PARAM_Format = 4;
+    internal const uint SPA_DATA_MemPtr = 1;
+    internal const uint SPA_DATA_MemFd = 2;
+    internal const int CHUNK_FLAG_CORRUPTED = 1 << 0;
+    internal const int CHUNK_FLAG_EMPTY = 1 << 1;
+    /// <summary>
+    /// The stream links itself to its target, starts inactive until pw_stream_set_active, and
+    /// has its buffers mapped into this process.
+    /// </summary>
+    internal const uint DefaultStreamFlags =
+        PW_STREAM_FLAG_AUTOCONNECT | PW_STREAM_FLAG_INACTIVE | PW_STREAM_FLAG_MAP_BUFFERS;
+
     [DllImport(Library)] internal static extern void pw_init(nint argc, nint argv);
     [DllImport(Library)] internal static extern nint pw_thread_loop_new(
         [MarshalAs(UnmanagedType.LPStr)] string name, nint properties);
@@ -48,6 +75,8 @@ internal static class PipeWireNative
         nint stream, nint hook, nint events, nint data);
     [DllImport(Library)] internal static extern int pw_stream_connect(nint stream,
         int direction, uint targetId, uint flags, nint[] parameters, uint count);
+    [DllImport(Library)] internal static extern int pw_stream_set_active(
+        nint stream, [MarshalAs(UnmanagedType.U1)] bool active);
     [DllImport(Library)] internal static extern int pw_stream_update_params(
         nint stream, nint[] parameters, uint count);
     [DllImport(Library)] internal static extern nint pw_stream_dequeue_buffer(nint stream);
@@ -71,6 +100,24 @@ internal static class PipeWireNative
         var spa = Marshal.PtrToStructure<Interface>(instance);
         Check(Marshal.GetDelegateForFunctionPointer<AddListenerMethod>(Method(spa, 0))
             .Invoke(spa.Data, hook, events, IntPtr.Zero), "subscribe");
+    }
+    /// <summary>
+    /// The user-data argument is a zero pointer here too; the callbacks capture what they need.
+    /// </summary>
+    internal static void AddStreamListener(nint stream, nint hook, nint events) =>
+        pw_stream_add_listener(stream, hook, events, IntPtr.Zero);
+    /// <summary>
+    /// Names the node a stream links to: by a target object the caller holds for it (a portal
+    /// camera's PortalTarget), by object.serial or by node.name. Each is a value of the stream's
+    /// target.object property.
+    /// </summary>
+    internal readonly struct NodeTarget
+    {
+        internal readonly string Value;
+        private NodeTarget(string value) => Value = value;
+        internal static NodeTarget Object(string target) => new(target);
+        internal static NodeTarget Serial(string serial) => new(serial);
+        internal static NodeTarget Name(string nodeName) => new(nodeName);
     }
     /// <summary>
     /// A zero registry pointer becomes an IOException from Require instead of being returned.
@@ -282,15 +329,15 @@ internal static class PipeWireNative
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void PermissionsCallback(nint data, uint index, uint count, nint permissions);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate void ProcessCallback(nint data);
+    internal delegate void StreamProcessCallback(nint data);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void RemoveCallback(nint data, uint id);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int SetParamMethod(nint data, uint id, uint flags, nint parameter);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate void StreamParamCallback(nint data, uint id, nint parameter);
+    internal delegate void StreamParamChangedCallback(nint data, uint id, nint parameter);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate void StreamStateCallback(nint data, int previous, int state, nint error);
+    internal delegate void StreamStateChangedCallback(nint data, int previous, int state, nint error);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int SyncMethod(nint data, uint id, int sequence);
