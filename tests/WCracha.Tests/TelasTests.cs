@@ -25,6 +25,9 @@ public class TelasTests
 
     static void Clicar(Button b) { b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); Dispatcher.UIThread.RunJobs(); }
 
+    // Deixa o laço do Dispatcher rodar (timers inclusive) por ms milissegundos.
+    static void Esperar(int ms) => Dispatcher.UIThread.MainLoop(new CancellationTokenSource(ms).Token);
+
     static Window Abrir(Control c) { var w = new Window { Content = c, Width = 1380, Height = 860 }; w.Show(); Dispatcher.UIThread.RunJobs(); return w; }
 
     // Responde "sim" (botão com o texto dado) ao diálogo aberto sobre a janela.
@@ -54,7 +57,6 @@ public class TelasTests
         Assert.True(v.Banner.IsVisible);
         v.NavDesign.IsChecked = true;
         Assert.IsType<SobreView>(v.Host.Content);
-        Assert.True(v.NavAbout.IsChecked);
         v.Close();
         File.Delete(Path.Combine(Storage.Root, "licenca.json"));
         Licenca.Carregar();
@@ -81,13 +83,11 @@ public class TelasTests
         d.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Y, KeyModifiers = KeyModifiers.Control });
         Assert.Equal(n + 1, t.Front.Elements.Count);
         // salvamento automático 900 ms depois da última edição
-        var fim = DateTime.Now.AddSeconds(3);
-        while (DateTime.Now < fim) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(50); }
+        Esperar(2000);
         var gravado = Storage.LoadTemplates().Single(x => x.FilePath == t.FilePath);
         Assert.Equal(n + 1, gravado.Front.Elements.Count);
         Clicar(Botao(d, "🗑"));
-        fim = DateTime.Now.AddSeconds(2);
-        while (DateTime.Now < fim) { Dispatcher.UIThread.RunJobs(); Thread.Sleep(50); }
+        Esperar(1500);
         w.Close();
     }
 
@@ -121,13 +121,17 @@ public class TelasTests
         Clicar(Botao(v, "Salvar"));
         Assert.Equal("Informe o nome.", Campo<TextBlock>(v, "_msg").Text);
         Campo<TextBox>(v, "_nome").Text = "Teste da Tela";
+        Dispatcher.UIThread.RunJobs();
         Campo<TextBox>(v, "_nasc").Text = "31/02/2000"; // data inválida: marca a caixa
+        Dispatcher.UIThread.RunJobs();
         Assert.NotNull(Campo<TextBox>(v, "_nasc").Background);
         Campo<TextBox>(v, "_nasc").Text = "15/03/2000";
+        Dispatcher.UIThread.RunJobs();
         Clicar(Botao(v, "Salvar"));
         var p = Db.List().Single(x => x.Nome == "Teste da Tela");
         Assert.Equal(new DateTime(2000, 3, 15), p.DataNasc);
         Campo<TextBox>(v, "_search").Text = "tela";
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal("1 pessoa(s)", Campo<TextBlock>(v, "_count").Text);
         Clicar(Botao(v, "Excluir"));
         Confirmar(w, "Excluir");

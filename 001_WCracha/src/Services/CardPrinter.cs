@@ -80,13 +80,17 @@ public static class CardPrinter
         // The fallback paper takes the card's portrait size w x h; turning it is left to the
         // Landscape flag.
         card ??= new PaperSize("CR80", w, h);
+        // Fora do Windows (CUPS) a página deitada já sai deitada e ainda pede "landscape" ao CUPS,
+        // que gira de novo a partir da 2ª página: lá usa o papel deitado, sem o flag.
+        bool turn = landscape && !OperatingSystem.IsWindows();
+        if (turn) card = new PaperSize(card.PaperName, card.Height, card.Width);
 
         // StandardPrintController prints without a status dialog. Zero margins leave placement
         // entirely to the offsets computed in the page handler.
         var doc = new PrintDocument
         {
             PrinterSettings = ps, DocumentName = jobName, PrintController = new StandardPrintController(),
-            DefaultPageSettings = { PaperSize = card, Landscape = landscape, Margins = new Margins(0, 0, 0, 0) }
+            DefaultPageSettings = { PaperSize = card, Landscape = landscape && !turn, Margins = new Margins(0, 0, 0, 0) }
         };
         // ps is the same object the document holds, so setting Duplex after construction still
         // applies; without driver duplex support the setting is skipped.

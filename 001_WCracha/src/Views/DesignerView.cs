@@ -777,8 +777,12 @@ public class DesignerView : UserControl
     void Edit(string key, Action apply, bool structure = false)
     {
         if (_sync) return;
-        Touch(key);
+        // Touch empilha _currentJson (o estado antes da edição), então pode vir depois de apply;
+        // controles recém-criados avisam a mudança depois de montados, sem mudar nada, e esses
+        // avisos não viram passos de desfazer.
         apply();
+        if (Ser() == _currentJson) return;
+        Touch(key);
         Changed(structure);
     }
 

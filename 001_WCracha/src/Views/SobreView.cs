@@ -106,6 +106,8 @@ public class SobreView : UserControl {
 
     public void Atualizar() {
         _root.Children.Clear();
+        // _token e _resultado são reaproveitados: saem do cartão antigo antes de entrar no novo.
+        if (_token.Parent is Panel antigo) { antigo.Children.Remove(_token); antigo.Children.Remove(_resultado); }
         _root.Children.Add(new TextBlock { Text = "Sobre o aplicativo", FontSize = 24, FontWeight = FontWeight.Bold });
         _root.Children.Add(UiKit.Label("Informações do desenvolvedor e da licença de uso."));
 
