@@ -138,4 +138,18 @@ public class TelasTests
         Assert.False(Db.Exists(p.Id));
         w.Close();
     }
+
+    [AvaloniaFact]
+    public void Sobre_recusa_licenca_colada_invalida_e_mostra_o_motivo()
+    {
+        Licenca.Carregar();
+        var s = new SobreView();
+        var w = Abrir(s);
+        Campo<TextBox>(s, "_token").Text = "texto qualquer";
+        Clicar(Botao(s, "Aplicar licença"));
+        Assert.Equal("O texto informado não é uma licença.", Campo<TextBlock>(s, "_resultado").Text);
+        Assert.Equal("texto qualquer", Campo<TextBox>(s, "_token").Text);
+        Assert.True(Licenca.Valida);
+        w.Close();
+    }
 }
