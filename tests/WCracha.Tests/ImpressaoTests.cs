@@ -40,6 +40,7 @@ public class ImpressaoTests
             return b;
         }).ToList();
         CardPrinter.Print(pages, 54, 85.6, new PrinterConfig { Printer = "Zebra_ZC300", Orientation = CardOrientation.LandscapeCw }, "teste");
+        foreach (var b in pages) b.Dispose();
 
         string? pdf = null;
         for (var sw = Stopwatch.StartNew(); pdf == null && sw.Elapsed.TotalSeconds < 60; Thread.Sleep(300))
