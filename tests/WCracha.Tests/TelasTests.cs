@@ -152,4 +152,27 @@ public class TelasTests
         Assert.True(Licenca.Valida);
         w.Close();
     }
+
+    [AvaloniaFact]
+    public void Imprimir_filtra_seleciona_e_abre_o_pdf_na_pasta_Saida()
+    {
+        var a = new Person { Nome = "Impressão Alfa", Setor = "Portaria" }; Db.Save(a);
+        var b = new Person { Nome = "Impressão Beta", Setor = "Portaria" }; Db.Save(b);
+        var v = new PrintView();
+        var w = Abrir(v);
+        Campo<TextBox>(v, "_search").Text = "portaria";
+        Dispatcher.UIThread.RunJobs();
+        var lista = Campo<ListBox>(v, "_list");
+        Assert.Equal(2, lista.ItemCount);
+        Clicar(Botao(v, "Selecionar todos"));
+        Assert.Equal(b.Id, Campo<Person>(v, "_focus").Id);
+        Assert.Equal(b.Id, Campo<Rendering.BadgeView>(v, "_preview").Person!.Id);
+        var antes = Directory.GetFiles(Storage.SaidaDir, "*.pdf");
+        Clicar(Botao(v, "Abrir PDF"));
+        var pdf = Directory.GetFiles(Storage.SaidaDir, "*.pdf").Except(antes).Single();
+        var frente_e_verso = Storage.LoadTemplates()[0].HasBack ? 4 : 2;
+        Assert.Equal(frente_e_verso, System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(pdf), @"/Type /Page\b(?!s)").Count);
+        Db.Delete(a.Id); Db.Delete(b.Id);
+        w.Close();
+    }
 }

@@ -74,6 +74,8 @@ public class PrintView : UserControl
         _list.Margin=new Avalonia.Thickness(0,10);_list.Background=Brushes.White;_list.CornerRadius=new Avalonia.CornerRadius(8);
         _list.ItemTemplate=new Avalonia.Controls.Templates.FuncDataTemplate<Person>((p,_)=>{
             var sp=new StackPanel();
+            // A recycled row can be built with no item (null) while the list is refiltered.
+            if(p==null)return sp;
             sp.Children.Add(new TextBlock{Text=p.Nome,FontWeight=FontWeight.SemiBold});
             sp.Children.Add(UiKit.Label($"#{p.Id}  {p.CargoFuncao}{(string.IsNullOrEmpty(p.Setor)?"":" · "+p.Setor)}",11));
             sp.Margin=new Avalonia.Thickness(2,3);
