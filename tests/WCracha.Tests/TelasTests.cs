@@ -175,4 +175,34 @@ public class TelasTests
         Db.Delete(a.Id); Db.Delete(b.Id);
         w.Close();
     }
+
+    // O campo de uma linha de formulário (UiKit.Row) pelo rótulo.
+    static T Linha<T>(ILogical raiz, string rotulo) where T : Control =>
+        raiz.GetLogicalDescendants().OfType<Grid>()
+            .First(g => g.Children.Count == 2 && g.Children[0] is TextBlock { Text: var r } && r == rotulo).Children[1] as T ?? throw new InvalidOperationException(rotulo);
+
+    [AvaloniaFact]
+    public void Editor_painel_de_propriedades_altera_o_elemento()
+    {
+        var d = new DesignerView();
+        var w = Abrir(d);
+        var t = Campo<BadgeTemplate>(d, "_t");
+        var i = t.Front.Elements.FindIndex(e => e.Kind == ElementKind.Text);
+        var txt = t.Front.Elements[i];
+        d.SelectIndex(i);
+        Dispatcher.UIThread.RunJobs();
+        Linha<NumericUpDown>(d, "Tamanho (pt)").Value = 20;
+        Linha<ComboBox>(d, "Alinhamento").SelectedIndex = 2;
+        var campo = d.GetLogicalDescendants().OfType<ComboBox>().First(c => c.PlaceholderText == "Inserir campo da pessoa…");
+        campo.SelectedItem = "{SETOR}";
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((20.0, TextAlign.Right), (txt.FontSize, txt.Align));
+        Assert.EndsWith("{SETOR}", txt.Text);
+        var f = t.Front.Elements.FindIndex(e => e.Kind == ElementKind.Photo);
+        d.SelectIndex(f);
+        Dispatcher.UIThread.RunJobs();
+        Linha<ComboBox>(d, "Formato").SelectedIndex = 2;
+        Assert.Equal(PhotoShape.Circle, t.Front.Elements[f].Shape);
+        w.Close();
+    }
 }
