@@ -831,10 +831,16 @@ internal sealed class PipeWireConnection : IDisposable
     //============================================================================
     internal void Stop()
     {
-        // Taking the lock keeps DestroyStream from racing the stream callbacks.
+        // Taking the lock keeps the disconnect from racing the stream callbacks. Once it returns,
+        // the data thread queues no more frames for this stream.
         pw_thread_loop_lock(loop);
-        try { DestroyStream(); }
+        try { capture = null; if (stream != 0) pw_stream_disconnect(stream); }
         finally { pw_thread_loop_unlock(loop); }
+        // Frames already queued on the loop still point at the stream: stopping the loop runs
+        // them first, so the stream is freed only after them, and then the loop starts again.
+        pw_thread_loop_stop(loop);
+        DestroyStream();
+        Check(pw_thread_loop_start(loop), "start loop");
     }
 
     //============================================================================

@@ -71,6 +71,7 @@ internal static class PipeWireNative
     [DllImport(Library, CharSet = CharSet.Ansi)] internal static extern nint pw_stream_new(
         nint core, string name, nint properties);
     [DllImport(Library)] internal static extern void pw_stream_destroy(nint stream);
+    [DllImport(Library)] internal static extern int pw_stream_disconnect(nint stream);
     [DllImport(Library)] internal static extern void pw_stream_add_listener(
         nint stream, nint hook, nint events, nint data);
     [DllImport(Library)] internal static extern int pw_stream_connect(nint stream,
