@@ -25,7 +25,7 @@ public class ModosTests
         return saida.Result;
     }
 
-    static string Main(params string[] args)
+    static string Executar(params string[] args)
     {
         var antes = Console.Out;
         var sw = new StringWriter();
@@ -37,15 +37,15 @@ public class ModosTests
     [Fact]
     public void Lic_recusa_texto_que_nao_e_licenca()
     {
-        Assert.Equal("RECUSADA: O texto informado não é uma licença.", Main("--lic", "qualquer coisa").Trim());
+        Assert.Equal("RECUSADA: O texto informado não é uma licença.", Executar("--lic", "qualquer coisa").Trim());
     }
 
     [Fact]
     public void Tpl_e_depois_xlsx_mostra_a_pessoa_de_exemplo()
     {
         var f = Path.Combine(Tmp(), "modelo.xlsx");
-        Main("--tpl", f);
-        var linhas = Main("--xlsx", f).Trim().Split('\n');
+        Executar("--tpl", f);
+        var linhas = Executar("--xlsx", f).Trim().Split('\n');
         Assert.Equal("1|Maria Aparecida dos Santos|Maria|Analista Administrativo|Recursos Humanos|02/03/2020|14/05/1990|123.456.789-09|12.345.678-9|José dos Santos|Ana Aparecida dos Santos|31/12/2027|000123456789|True", linhas.Single().Trim());
     }
 
@@ -71,6 +71,14 @@ public class ModosTests
         Assert.Equal(11, Directory.GetFiles(dir, "*.png").Length);
         using var sobre = SKBitmap.Decode(Path.Combine(dir, "4_sobre.png"));
         Assert.Equal((1380, 860), (sobre.Width, sobre.Height));
+    }
+
+    [Fact]
+    public void Camdlg_captura_e_usa_a_foto_da_webcam()
+    {
+        var saida = Rodar("--camdlg");
+        Assert.Contains("status: Stand-in Webcam", saida);
+        Assert.Matches(@"Result = \d+ bytes, 640x480", saida);
     }
 
     [Fact]
