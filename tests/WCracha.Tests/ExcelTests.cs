@@ -83,7 +83,7 @@ public class ExcelTests
         using (var bmp = new SKBitmap(40, 30))
         using (var f = File.Create(Path.Combine(Dir, "rosto.png")))
             bmp.Encode(f, SKEncodedImageFormat.Png, 100);
-        var res = ExcelImport.Read(Planilha(["NOME", "FOTO"], ["Ana", "rosto.png"], ["Bia", Path.Combine(Dir, "nada.jpg")]));
+        var res = ExcelImport.Read(Planilha(["NOME", "FOTO"], ["Ana", Path.Combine(Dir, "rosto.png")], ["Bia", Path.Combine(Dir, "nada.jpg")]));
         Assert.Equal(2, res.Total);
         Assert.NotNull(res.People[0].Foto);
         Assert.Null(res.People[1].Foto);

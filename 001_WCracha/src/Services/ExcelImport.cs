@@ -48,7 +48,6 @@ public static class ExcelImport
             res.Warnings.Add("A planilha não tem a coluna NOME; nenhuma pessoa foi lida.");
             return res;
         }
-        var pasta = Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
         int ultima = ws.LastRowUsed()!.RowNumber();
         for (int n = cab.RowNumber() + 1; n <= ultima; n++)
         {
@@ -80,8 +79,7 @@ public static class ExcelImport
             if (T("IMPRIME") != "") p.Imprime = Sim.Contains(T("IMPRIME"), StringComparer.OrdinalIgnoreCase);
             if (T("FOTO") != "")
             {
-                // A relative path is taken from the spreadsheet's folder.
-                var arq = Path.Combine(pasta, T("FOTO"));
+                var arq = T("FOTO");
                 try { p.Foto = File.Exists(arq) ? UiKit.PrepararFoto(arq) : null; } catch { p.Foto = null; }
                 if (p.Foto == null)
                     res.Warnings.Add($"Linha {n}: foto \"{T("FOTO")}\" " + (File.Exists(arq) ? "ilegível" : "não encontrada") + ", pessoa importada sem foto.");
