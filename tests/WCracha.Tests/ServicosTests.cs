@@ -43,6 +43,9 @@ public class ServicosTests
         Assert.False(string.IsNullOrEmpty(msg));
         Assert.True(Licenca.Valida);
         Assert.Equal(token, JsonNode.Parse(File.ReadAllText(LicArq))!["Token"]!.GetValue<string>());
+        // uma licença autêntica colada (com espaços em volta) é aceita e gravada aparada
+        Assert.True(Licenca.Aplicar("  " + token + "\n").ok);
+        Assert.Equal(token, JsonNode.Parse(File.ReadAllText(LicArq))!["Token"]!.GetValue<string>());
 
         // licença salva corrompida volta à embutida
         File.WriteAllText(LicArq, JsonSerializer.Serialize(new { Token = "corrompido", UltimaDataVista = DateTime.Today }));
