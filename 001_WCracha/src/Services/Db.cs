@@ -113,8 +113,8 @@ public static class Db
     {
         using var c = Open();
         using var cmd = c.CreateCommand();
-        var id = p.Id > 0 ? "$id, " : "";
-        cmd.CommandText = $"INSERT INTO Pessoas ({(p.Id > 0 ? "Id, " : "")}{Colunas}) VALUES ({id}{Valores}); SELECT last_insert_rowid()";
+        // Id 0 vira NULL, e o SQLite dá um novo Id.
+        cmd.CommandText = $"INSERT INTO Pessoas (Id, {Colunas}) VALUES (NULLIF($id, 0), {Valores}); SELECT last_insert_rowid()";
         Parametros(cmd, p);
         p.Id = (int)(long)cmd.ExecuteScalar()!;
     }
@@ -201,8 +201,7 @@ public static class Db
                     DataAdmissao = DataAntiga(V("DATA_ADMISSAO")), DataNasc = DataAntiga(V("DATA_NASC")),
                     Validade = DataAntiga(V("VALIDADE")), Foto = V("FOTO") as byte[]
                 };
-                var imp = S("IMPRIME").ToUpperInvariant();
-                if (imp != "") p.Imprime = imp is "S" or "SIM" or "X" or "1" or "TRUE";
+                if (S("IMPRIME") != "") p.Imprime = ExcelImport.Sim.Contains(S("IMPRIME"), StringComparer.OrdinalIgnoreCase);
                 pessoas.Add(p);
             }
         }

@@ -26,7 +26,8 @@ public class ImportResult
 public static class ExcelImport
 {
     private static readonly string[] FormatosData = ["dd/MM/yyyy", "d/M/yyyy"];
-    private static readonly string[] Sim = ["S", "SIM", "X", "1", "TRUE"];
+    /// <summary>Valores de IMPRIME que querem dizer sim (também no banco antigo, Db.ImportFrom).</summary>
+    internal static readonly string[] Sim = ["S", "SIM", "X", "1", "TRUE"];
 
     /// <summary>Lê a primeira aba da planilha. Erros de arquivo (inexistente, não é xlsx) saem como exceção.</summary>
     public static ImportResult Read(string path)
