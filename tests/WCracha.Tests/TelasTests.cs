@@ -1,5 +1,7 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -204,5 +206,50 @@ public class TelasTests
         Linha<ComboBox>(d, "Formato").SelectedIndex = 2;
         Assert.Equal(PhotoShape.Circle, t.Front.Elements[f].Shape);
         w.Close();
+    }
+
+    // Os pixels do controle no quadro que a janela desenha agora.
+    static uint[] Pixels(Window w, Control c)
+    {
+        using var png = new MemoryStream();
+        w.CaptureRenderedFrame()!.Save(png);
+        using var bmp = SkiaSharp.SKBitmap.Decode(png.ToArray());
+        var o = c.TranslatePoint(default, w)!.Value;
+        return [.. from y in Enumerable.Range((int)o.Y, (int)c.Bounds.Height) where y < bmp.Height
+                   from x in Enumerable.Range((int)o.X, (int)c.Bounds.Width) where x < bmp.Width select (uint)bmp.GetPixel(x, y)];
+    }
+
+    [AvaloniaFact]
+    public void Editor_previa_com_uma_pessoa_redesenha_o_cartao_na_hora()
+    {
+        var p = new Person { Nome = "Prévia Redesenhada", CargoFuncao = "Cargo da Prévia" }; Db.Save(p);
+        var d = new DesignerView();
+        var w = Abrir(d);
+        var cartao = Campo<Rendering.BadgeView>(d, "_view");
+        var exemplo = Pixels(w, cartao);
+        var caixa = Campo<ComboBox>(d, "_personBox");
+        caixa.SelectedIndex = Campo<List<Person>>(d, "_people").FindIndex(x => x.Id == p.Id) + 1;
+        Assert.NotEqual(exemplo, Pixels(w, cartao));
+        caixa.SelectedIndex = 0;
+        Assert.Equal(exemplo, Pixels(w, cartao));
+        Db.Delete(p.Id);
+        w.Close();
+    }
+
+    // Com a câmera substituta no ar (stubs/hosts.sh): um clique entre um tique da prévia e o
+    // quadro seguinte congela o quadro que está na tela.
+    [AvaloniaFact]
+    public void Webcam_capturar_sem_quadro_novo_usa_o_quadro_da_tela()
+    {
+        var dlg = new WebcamDialog(); dlg.Show();
+        for (int i = 0; i < 200 && Campo<Image>(dlg, "_preview").Source is null; i++) Esperar(50);
+        lock (Campo<object>(dlg, "_lock"))
+        {
+            typeof(WebcamDialog).GetField("_latest", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(dlg, null);
+            Clicar(Botao(dlg, "📷  Capturar"));
+        }
+        Clicar(Botao(dlg, "✓  Usar esta foto"));
+        using var foto = SkiaSharp.SKBitmap.Decode(dlg.Result);
+        Assert.Equal((640, 480), (foto.Width, foto.Height));
     }
 }

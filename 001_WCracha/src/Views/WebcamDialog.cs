@@ -1,8 +1,8 @@
 /*
  * Runs a live webcam preview and lets the user freeze one frame as the badge photo. The FlashCap
  * frame callback runs off the UI thread and stores each new encoded frame in _latest under _lock.
- * A 40 ms DispatcherTimer takes that frame and decodes it into the preview. Capture copies the
- * current frame into _frozen, which stops preview updates. Retake clears _frozen, and UsePhoto
+ * A 40 ms DispatcherTimer takes that frame, decodes it into the preview and keeps it in _lastShown.
+ * Capture copies the newest frame, or the one on screen, into _frozen, which stops preview updates. Retake clears _frozen, and UsePhoto
  * passes it to UiKit.PrepararFotoBytes, keeps the output in Result and closes the window.
  */
 using Avalonia;
@@ -196,10 +196,10 @@ public class WebcamDialog : Window
 
     async Task CloseDevice()
     {
-        // Clearing _latest keeps a stale frame from the previous camera from being captured. Stop
-        // and Dispose errors are swallowed so closing always finishes.
+        // Clearing _latest and _lastShown keeps a stale frame from the previous camera from being
+        // captured. Stop and Dispose errors are swallowed so closing always finishes.
         var dev = _device; _device = null;
-        lock (_lock) _latest = null;
+        lock (_lock) _latest = _lastShown = null;
         if (dev != null)
         {
             try { await dev.StopAsync(); } catch { }
@@ -217,14 +217,15 @@ public class WebcamDialog : Window
         lock (_lock) { b = _latest; _latest = null; }
         if (b is null) return;
         // A frame that fails to decode is skipped, and the previous image stays.
-        try { using var ms = new MemoryStream(b); _preview.Source = new Bitmap(ms); } catch { }
+        try { using var ms = new MemoryStream(b); _preview.Source = new Bitmap(ms); _lastShown = b; } catch { }
     }
 
     void Capture()
     {
         byte[]? b;
-        // Reads without clearing, so the preview's next tick is unaffected.
-        lock (_lock) b = _latest;
+        // Reads without clearing, so the preview's next tick is unaffected. With no new frame since
+        // the last tick, the frame on screen is taken.
+        lock (_lock) b = _latest ?? _lastShown;
         if (b is null) { _status.Text = "Ainda não chegou nenhum quadro da câmera. Aguarde um instante."; return; }
         _frozen = b;
         try { using var ms = new MemoryStream(b); _preview.Source = new Bitmap(ms); } catch { }
