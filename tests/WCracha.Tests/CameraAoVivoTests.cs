@@ -72,6 +72,26 @@ public class CameraAoVivoTests
         Assert.Equal(parado, Volatile.Read(ref n));
     }
 
+    // Enquanto o teste espera pela câmera só o código nativo chama a conexão de volta: coletas de
+    // lixo no meio da abertura, do início e da parada não podem levar os delegates dela.
+    [Fact]
+    public async Task Coletas_de_lixo_durante_a_espera_nao_derrubam_a_captura()
+    {
+        using var fim = new CancellationTokenSource();
+        var coletor = Task.Run(() => { while (!fim.IsCancellationRequested) { GC.Collect(); Thread.Sleep(1); } });
+        try
+        {
+            for (int vez = 0; vez < 3; vez++)
+            {
+                var cam = await Camera();
+                using var dev = await cam.OpenAsync(cam.Characteristics[vez], _ => { });
+                await dev.StartAsync();
+                await dev.StopAsync();
+            }
+        }
+        finally { fim.Cancel(); await coletor; }
+    }
+
     [Fact]
     public async Task Controles_listados_lidos_gravados_e_fora_da_faixa_recusado()
     {

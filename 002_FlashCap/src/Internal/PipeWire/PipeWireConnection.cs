@@ -152,9 +152,12 @@ internal sealed class PipeWireConnection : IDisposable
         private readonly List<nint> allocations = [];
         /// <summary>
         /// Holding each delegate stops the garbage collector from collecting it while native code
-        /// still holds its function pointer.
+        /// still holds its function pointer. Native code does not keep this object reachable: a
+        /// caller awaiting a completion that only a callback sets holds nothing else, so the list
+        /// is rooted by a handle until Dispose.
         /// </summary>
         private readonly List<Delegate> callbacks = [];
+        private GCHandle root;
 
         public nint Hook()
         {
@@ -171,6 +174,7 @@ internal sealed class PipeWireConnection : IDisposable
         {
             // The delegate is stored before its pointer is returned, so it outlives every native
             // call through that pointer.
+            if (!root.IsAllocated) root = GCHandle.Alloc(callbacks);
             callbacks.Add(callback);
             return Marshal.GetFunctionPointerForDelegate(callback);
         }
@@ -190,9 +194,10 @@ internal sealed class PipeWireConnection : IDisposable
             // code could still call into freed hooks or tables.
             foreach (nint allocation in allocations) Marshal.FreeHGlobal(allocation);
             allocations.Clear();
-            // KeepAlive keeps the delegate list reachable up to this point, and only then is the
-            // list cleared.
-            GC.KeepAlive(callbacks); callbacks.Clear();
+            // The handle keeps the delegate list reachable up to this point, and only then is the
+            // list released.
+            if (root.IsAllocated) root.Free();
+            callbacks.Clear();
         }
     }
 
@@ -651,7 +656,7 @@ internal sealed class PipeWireConnection : IDisposable
     {
         ct.ThrowIfCancellationRequested();
         // Any previous stream, its handler and its listeners are released first.
-        DestroyStream();
+        Stop();
         // Set before the stream exists so that Process and the removal callback see them from the
         // first callback.
         this.capture = capture; targetSerial = camera.Serial;
@@ -831,16 +836,20 @@ internal sealed class PipeWireConnection : IDisposable
     //============================================================================
     internal void Stop()
     {
-        // Taking the lock keeps the disconnect from racing the stream callbacks. Once it returns,
-        // the data thread queues no more frames for this stream.
+        // Everything runs under the lock, so no stream callback races the teardown. Once the
+        // disconnect returns, the data thread queues no more frames for this stream.
         pw_thread_loop_lock(loop);
-        try { capture = null; if (stream != 0) pw_stream_disconnect(stream); }
+        try
+        {
+            capture = null;
+            if (stream != 0) pw_stream_disconnect(stream);
+            // Frames already queued on the loop still point at the stream: Flush lets the loop
+            // run them (it gives the lock up while it waits), so the stream is freed only after
+            // them.
+            Flush(loop);
+            DestroyStream();
+        }
         finally { pw_thread_loop_unlock(loop); }
-        // Frames already queued on the loop still point at the stream: stopping the loop runs
-        // them first, so the stream is freed only after them, and then the loop starts again.
-        pw_thread_loop_stop(loop);
-        DestroyStream();
-        Check(pw_thread_loop_start(loop), "start loop");
     }
 
     //============================================================================
@@ -865,9 +874,9 @@ internal sealed class PipeWireConnection : IDisposable
     {
         // Repeated calls do nothing.
         if (disposed) return;
-        // Stopping the loop first means no callback runs during teardown, so the rest proceeds
-        // without the lock.
-        if (loopStarted) pw_thread_loop_stop(loop);
+        // The stream goes first, while the loop runs (Stop). Stopping the loop then means no
+        // callback runs during the rest of the teardown, so it proceeds without the lock.
+        if (loopStarted) { Stop(); pw_thread_loop_stop(loop); }
         disposed = true;
         // Faults pending waiters and raises Disconnected before the subscribers are cleared below.
         Fail(new ObjectDisposedException(nameof(PipeWireConnection)));

@@ -130,6 +130,18 @@ internal static class PipeWireNative
             .Invoke(spa.Data, 3u, UIntPtr.Zero), "get registry");
     }
     /// <summary>
+    /// Returns once the thread loop has run every job queued before the call: an empty job is
+    /// invoked with block set (slot 3 of the spa_loop behind the pw_loop's second pointer). Called
+    /// with the loop's lock held, the loop's hooks give the lock up while waiting and take it back.
+    /// </summary>
+    internal static void Flush(nint threadLoop)
+    {
+        var spa = Marshal.PtrToStructure<Interface>(
+            Marshal.ReadIntPtr(pw_thread_loop_get_loop(threadLoop), IntPtr.Size));
+        Check(Marshal.GetDelegateForFunctionPointer<InvokeMethod>(Method(spa, 3))
+            .Invoke(spa.Data, IntPtr.Zero, 0, IntPtr.Zero, UIntPtr.Zero, true, IntPtr.Zero), "flush loop");
+    }
+    /// <summary>
     /// Returns the sequence number the call produced, once Check has rejected a negative one.
     /// </summary>
     internal static int Sync(nint core)
@@ -305,6 +317,9 @@ internal static class PipeWireNative
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void ErrorCallback(nint data, uint id, int sequence,
         int result, nint message);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int InvokeMethod(nint data, nint function, uint sequence, nint values,
+        nuint size, [MarshalAs(UnmanagedType.U1)] bool block, nint userData);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int GetPermissionsMethod(nint data, uint index, uint count);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
