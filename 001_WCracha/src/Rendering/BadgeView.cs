@@ -1,7 +1,8 @@
 /*
  * The control that shows a badge on the People, Print and Designer pages. Setting any of its
- * properties redraws it, so a page only has to set them. Millimetres are scaled to the control's width, so a
- * 54 mm card in a 216 px wide view is drawn at 4 px per mm. A null Person shows the sample data.
+ * properties redraws it, so a page only has to set them. Millimetres are scaled to the control's
+ * width, so a 54 mm card in a 216 px wide view is drawn at 4 px per mm. A null Person shows the
+ * sample data.
  */
 using Avalonia;
 using Avalonia.Controls;

@@ -2,8 +2,9 @@
  * Runs a live webcam preview and lets the user freeze one frame as the badge photo. The FlashCap
  * frame callback runs off the UI thread and stores each new encoded frame in _latest under _lock.
  * A 40 ms DispatcherTimer takes that frame, decodes it into the preview and keeps it in _lastShown.
- * Capture copies the newest frame, or the one on screen, into _frozen, which stops preview updates. Retake clears _frozen, and UsePhoto
- * passes it to UiKit.PrepararFotoBytes, keeps the output in Result and closes the window.
+ * Capture copies the newest frame, or else the one on screen, into _frozen, which stops preview
+ * updates. Retake clears _frozen, and UsePhoto passes it to UiKit.PrepararFotoBytes, keeps the
+ * output in Result and closes the window.
  */
 using Avalonia;
 using Avalonia.Controls;

@@ -152,9 +152,9 @@ internal sealed class PipeWireConnection : IDisposable
         private readonly List<nint> allocations = [];
         /// <summary>
         /// Holding each delegate stops the garbage collector from collecting it while native code
-        /// still holds its function pointer. Native code does not keep this object reachable: a
-        /// caller awaiting a completion that only a callback sets holds nothing else, so the list
-        /// is rooted by a handle until Dispose.
+        /// still holds its function pointer. Native code does not keep this object reachable, and a
+        /// caller awaiting a completion that only a callback sets may hold nothing that does, so
+        /// the list is rooted by a handle until Dispose.
         /// </summary>
         private readonly List<Delegate> callbacks = [];
         private GCHandle root;

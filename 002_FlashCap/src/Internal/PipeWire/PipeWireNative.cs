@@ -318,15 +318,15 @@ internal static class PipeWireNative
     internal delegate void ErrorCallback(nint data, uint id, int sequence,
         int result, nint message);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    private delegate int InvokeMethod(nint data, nint function, uint sequence, nint values,
-        nuint size, [MarshalAs(UnmanagedType.U1)] bool block, nint userData);
-    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int GetPermissionsMethod(nint data, uint index, uint count);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate nint GetRegistryMethod(nint data, uint version, nuint userSize);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void GlobalCallback(nint data, uint id, uint permissions,
         nint type, uint version, nint properties);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int InvokeMethod(nint data, nint function, uint sequence, nint values,
+        nuint size, [MarshalAs(UnmanagedType.U1)] bool block, nint userData);
     /// <summary>
     /// Mirrors the header read at the start of every wrapper: Methods points at the method table,
     /// and Data is passed as the first argument of each method.
