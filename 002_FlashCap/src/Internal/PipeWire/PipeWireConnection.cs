@@ -874,12 +874,16 @@ internal sealed class PipeWireConnection : IDisposable
     {
         // Repeated calls do nothing.
         if (disposed) return;
-        // The stream goes first, while the loop runs (Stop). Stopping the loop then means no
+        disposed = true;
+        // Faults pending waiters, a start in progress among them, and raises Disconnected before
+        // Stop drops the start's completion and the subscribers are cleared below. The lock keeps
+        // it from racing the callbacks.
+        if (loopStarted) pw_thread_loop_lock(loop);
+        try { Fail(new ObjectDisposedException(nameof(PipeWireConnection))); }
+        finally { if (loopStarted) pw_thread_loop_unlock(loop); }
+        // The stream goes next, while the loop runs (Stop). Stopping the loop then means no
         // callback runs during the rest of the teardown, so it proceeds without the lock.
         if (loopStarted) { Stop(); pw_thread_loop_stop(loop); }
-        disposed = true;
-        // Faults pending waiters and raises Disconnected before the subscribers are cleared below.
-        Fail(new ObjectDisposedException(nameof(PipeWireConnection)));
         DestroyStream();
         // Each node proxy is destroyed before its listener memory is freed.
         foreach (var node in nodes.Values)
