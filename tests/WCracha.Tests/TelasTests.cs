@@ -89,6 +89,17 @@ public class TelasTests
         var gravado = Storage.LoadTemplates().Single(x => x.FilePath == t.FilePath);
         Assert.Equal(n + 1, gravado.Front.Elements.Count);
         Clicar(Botao(d, "🗑"));
+        // canto de um QR solto meio milímetro além do centro do cartão: o ímã não o deixa retangular
+        Clicar(Botao(d, "▦  QR Code"));
+        var qr = t.Front.Elements[^1];
+        var s = Campo<DesignSurface>(d, "_surface");
+        Point Tela(double x, double y) => s.TranslatePoint(new Point(x * s.Scale, y * s.Scale), w)!.Value;
+        var canto = (x: qr.X + qr.W, y: qr.Y + qr.H);
+        w.MouseDown(Tela(canto.x, canto.y), MouseButton.Left);
+        w.MouseMove(Tela(t.WidthMm / 2 + 0.5, canto.y));
+        w.MouseUp(Tela(t.WidthMm / 2 + 0.5, canto.y), MouseButton.Left);
+        Assert.Equal(qr.W, qr.H);
+        Clicar(Botao(d, "🗑"));
         Esperar(1500);
         w.Close();
     }
@@ -135,6 +146,13 @@ public class TelasTests
         Campo<TextBox>(v, "_search").Text = "tela";
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("1 pessoa(s)", Campo<TextBlock>(v, "_count").Text);
+        // banco ilegível: a exclusão avisa na tela e a pessoa continua aberta
+        var banco = File.ReadAllBytes(Storage.DbPath);
+        File.WriteAllBytes(Storage.DbPath, new byte[4096]);
+        Clicar(Botao(v, "Excluir"));
+        Confirmar(w, "Excluir");
+        File.WriteAllBytes(Storage.DbPath, banco);
+        Assert.StartsWith("Erro ao excluir", Campo<TextBlock>(v, "_msg").Text);
         Clicar(Botao(v, "Excluir"));
         Confirmar(w, "Excluir");
         Assert.False(Db.Exists(p.Id));

@@ -1,11 +1,11 @@
 /*
  * Draws the editing overlay for one side of a badge template and turns left-button drags into
  * moves and resizes of the selected element, with all geometry in millimetres converted to pixels
- * through Scale. A press tests the handles of an unlocked selection first, then picks the topmost
- * visible element. Begin stores the element's starting box, and each pointer move recomputes the
- * box from that start plus the total pointer offset, so rounding never builds up. Beginning,
- * Changing and Committed fire in that order around each drag. Render draws only the safe margin,
- * the snap guides and the selection frame, not the elements themselves.
+ * through Scale. A press tests the handles of an unlocked selection on the side shown first, then
+ * picks the topmost visible element. Begin stores the element's starting box, and each pointer
+ * move recomputes the box from that start plus the total pointer offset, so rounding never builds
+ * up. Beginning, Changing and Committed fire in that order around each drag. Render draws only
+ * the safe margin, the snap guides and the selection frame, not the elements themselves.
  */
 using Avalonia;using Avalonia.Controls;using Avalonia.Input;using Avalonia.Media;using WCracha.Models;
 namespace WCracha.Views;
@@ -42,8 +42,9 @@ public class DesignSurface:Control
         if(Side==null||!e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)return;
         var pt=e.GetPosition(this);
         // Handles are tested before elements, so a handle that overlaps a neighbour still resizes
-        // the selection. Locked elements can be selected but never dragged.
-        if(Selected!=null&&!Selected.Locked)
+        // the selection. Locked elements can be selected but never dragged, and a selection that
+        // is not on the side being shown has no handles to press.
+        if(Selected!=null&&!Selected.Locked&&Side.Elements.Contains(Selected))
         {
             var h=HitHandle(Selected,pt);
             if(h>=0){Begin(Mode.Resize,h,pt);e.Pointer.Capture(this);return;}
@@ -87,7 +88,7 @@ public class DesignSurface:Control
     void SetCursor(Point pt)
     {
         Cursor=new(StandardCursorType.Arrow);
-        if(Selected!=null&&!Selected.Locked)
+        if(Selected!=null&&!Selected.Locked&&Side?.Elements.Contains(Selected)==true)
         {
             int h=HitHandle(Selected,pt);
             if(h>=0)
@@ -163,9 +164,11 @@ public class DesignSurface:Control
         if(w<1){if(_handle==0||_handle==6||_handle==7)x=_sx+_sw-1;w=1;}
         if(h<1){if(_handle==0||_handle==1||_handle==2)y=_sy+_sh-1;h=1;}
         // Only a moving right or bottom edge snaps, passed with size 0 so the edge itself is
-        // compared. The later Max(1, …) restores the floor if snapping shrank it.
-        if(SnapEnabled&&_handle is 2 or 3 or 4)w=SnapX(x+w,0,out _)-x;
-        if(SnapEnabled&&_handle is 4 or 5 or 6)h=SnapY(y+h,0,out _)-y;
+        // compared. The later Max(1, …) restores the floor if snapping shrank it. A corner that
+        // keeps the ratio does not snap, as snapping each side alone would break the ratio.
+        bool snap=SnapEnabled&&!((keepRatio||circle)&&_handle is 0 or 2 or 4 or 6);
+        if(snap&&_handle is 2 or 3 or 4)w=SnapX(x+w,0,out _)-x;
+        if(snap&&_handle is 4 or 5 or 6)h=SnapY(y+h,0,out _)-y;
         s.X=System.Math.Round(x,2);s.Y=System.Math.Round(y,2);
         s.W=System.Math.Round(System.Math.Max(1,w),2);s.H=System.Math.Round(System.Math.Max(1,h),2);
     }

@@ -342,6 +342,8 @@ public class DesignerView : UserControl
         opts.AddRange(_people.Take(500).Select(p => p.Nome));
         _personBox.ItemsSource = opts;
         _personBox.SelectedIndex = 0;
+        // The handler is suppressed, so the card is set to the sample data here along with the box.
+        _view.Person = null;
         _sync = false;
         // With no templates a blank one is created; otherwise the current template is kept if a
         // template with the same FilePath still exists, else the first one is loaded.

@@ -25,8 +25,9 @@ public static class Dialogs
         var noBtn=UiKit.Btn(no,()=>win.Close(),null!,false,false);
         win.Content=new StackPanel{Margin=new(24),Spacing=20,Children={new TextBlock{Text=message,TextWrapping=TextWrapping.Wrap,FontSize=14},
                 new StackPanel{HorizontalAlignment=HorizontalAlignment.Right,Orientation=Orientation.Horizontal,Spacing=8,Children={noBtn,yesBtn}}}};
-        // ShowDialog finishes only when the window closes, so result already holds the choice.
-        if(owner!=null)await win.ShowDialog(owner);else win.Show();
+        // Both ways finish only when the window closes, so result already holds the choice.
+        if(owner!=null)await win.ShowDialog(owner);
+        else{var closed=new TaskCompletionSource();win.Closed+=(_,_)=>closed.TrySetResult();win.Show();await closed.Task;}
         return result;
     }
     public static async Task Info(Control anchor,string message)

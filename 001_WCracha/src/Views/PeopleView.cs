@@ -425,11 +425,14 @@ public class PeopleView : UserControl
         // touching the database.
         if (_cur.Id <= 0) { Open(new Person()); return; }
         if (!await Dialogs.Confirm(this, $"Excluir “{_cur.Nome}”?", "Excluir")) return;
-        Db.Delete(_cur.Id);
-        // _cur is reset before Reload, so Filter does not look for the deleted Id. The final Open
-        // leaves the form blank.
+        try { Db.Delete(_cur.Id); }
+        catch (Exception e) { _msg.Text = "Erro ao excluir: " + e.Message; return; }
+        // _cur is reset before Reload, so Filter does not look for the deleted Id. Reload then
+        // opens the first row, so the selection is cleared before the final Open leaves the form
+        // blank, as "Nova pessoa" does.
         _cur = new Person();
         Reload();
+        _list.SelectedItem = null;
         Open(new Person());
     }
 
