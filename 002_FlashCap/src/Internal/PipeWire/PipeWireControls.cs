@@ -19,11 +19,9 @@ namespace FlashCap.Internal.PipeWire
     internal sealed class PipeWireControls
     {
         /// <summary>
-        /// PropInfo is also the key of the id property inside an info object, and Props is the
-        /// object id written into every change request.
+        /// The key of the id property inside an info object.
         /// </summary>
-        internal const uint PropInfo = 1;
-        internal const uint Props = 2;
+        internal const uint InfoId = 1;
 
         /// <summary>
         /// When v4l2 is set, Find first tries the raw control id plus this offset, before the fixed
@@ -103,7 +101,7 @@ namespace FlashCap.Internal.PipeWire
                 // Stores the position of the label property's length word, so AddInfo reads the
                 // label body at labelsOffset + 8. Zero means no label property was found, because
                 // any real position is at least 24.
-                if (objectType == 262145 && key == 4 && type == 14)
+                if (objectType == 0x00040001 && key == 4 && type == 14)
                     labelsOffset = offset + 8;
 
                 var value = new Value {
@@ -133,10 +131,10 @@ namespace FlashCap.Internal.PipeWire
                         new InvalidDataException("Invalid PipeWire control choice values.");
 
                     var numbers = new List<double>();
-                    for (var value_offset = valueStart; value_offset < valueEnd; value_offset += 4)
+                    for (var valueOffset = valueStart; valueOffset < valueEnd; valueOffset += 4)
                         numbers.Add(value.Type == 6
-                            ? (double)BitConverter.ToSingle(pod, value_offset)
-                            : BitConverter.ToInt32(pod, value_offset));
+                            ? (double)BitConverter.ToSingle(pod, valueOffset)
+                            : BitConverter.ToInt32(pod, valueOffset));
                     value.Numbers = [.. numbers];
                     result[key] = value;
                 }
@@ -176,10 +174,9 @@ namespace FlashCap.Internal.PipeWire
         /// </summary>
         internal void AddInfo(byte[] pod)
         {
-            Value value = default!;
-            var right = ReadObject(pod, 262145, out var labelsOffset);
-            if (!right.TryGetValue(PropInfo, out var id) ||
-                id.Type != 3 || !right.TryGetValue(3, out value) ||
+            var info = ReadObject(pod, 0x00040001, out var labelsOffset);
+            if (!info.TryGetValue(InfoId, out var id) ||
+                id.Type != 3 || !info.TryGetValue(3, out var value) ||
                 value.Type is not (2 or 4 or 6) || value.Kind > 3) return;
 
             var numbers = value.Numbers.Select(number => number * value.Scale).ToArray();
@@ -195,9 +192,9 @@ namespace FlashCap.Internal.PipeWire
             if (value.Kind is 1 or 2)
             {
                 if (numbers.Length != (value.Kind == 2 ? 4 : 3)) return;
-                property.Range.minimum = (int)Math.Ceiling(numbers[0 + 1]);
-                property.Range.maximum = (int)Math.Floor(numbers[1 + 1]);
-                property.Range.step = value.Kind == 2 ? (int)Math.Round(numbers[2 + 1]) : 1;
+                property.Range.minimum = (int)Math.Ceiling(numbers[1]);
+                property.Range.maximum = (int)Math.Floor(numbers[2]);
+                property.Range.step = value.Kind == 2 ? (int)Math.Round(numbers[3]) : 1;
             }
             else
             {
@@ -239,9 +236,9 @@ namespace FlashCap.Internal.PipeWire
                 property.Range.step <= 0) return;
             // The first number is the default; if it is out of range, off-step or missing from the
             // menu, the minimum is used.
-            var default_value = (int)Math.Round(numbers[0]);
-            property.Range.default_value = property.Accepts(default_value)
-                ? default_value
+            var defaultValue = (int)Math.Round(numbers[0]);
+            property.Range.default_value = property.Accepts(defaultValue)
+                ? defaultValue
                 : property.Range.minimum;
             properties[property.Id] = property;
         }
@@ -252,7 +249,7 @@ namespace FlashCap.Internal.PipeWire
             // appears twice, the last one wins.
             values.Clear();
             foreach (var pod in pods)
-                foreach (var pair in ReadObject(pod, 262146, out _))
+                foreach (var pair in ReadObject(pod, 0x00040002, out _))
                     values[pair.Key] = pair.Value;
         }
 
@@ -261,14 +258,14 @@ namespace FlashCap.Internal.PipeWire
             if (v4l2 && properties.TryGetValue(Custom + id, out var raw))
                 return raw;
             var lookup = id switch {
-                9963776 => 0x00020001u,
-                9963777 => 0x00020002u,
-                9963778 => 0x00020003u,
-                9963779 => 0x00020004u,
-                9963792 => 0x00020005u,
-                10094850 => 0x00020006u,
-                9963795 => 0x00020007u,
-                9963803 => 0x00020008u,
+                0x00980900 => 0x00020001u,
+                0x00980901 => 0x00020002u,
+                0x00980902 => 0x00020003u,
+                0x00980903 => 0x00020004u,
+                0x00980910 => 0x00020005u,
+                0x009A0902 => 0x00020006u,
+                0x00980913 => 0x00020007u,
+                0x0098091B => 0x00020008u,
                 _ => 0u
             };
             return properties.TryGetValue(lookup, out var property) ? property : null;
@@ -318,7 +315,7 @@ namespace FlashCap.Internal.PipeWire
                 // Eight header words, a 4-byte value and 4 padding bytes make 40 bytes. The
                 // leading 32 is therefore the length after the 8-byte prefix, and ReadObject
                 // accepts the result.
-                var header = new[] { 32u, 15u, 262146u, 2u, property.Id, 0u, 4u, property.Value.Type }
+                var header = new[] { 32u, 15u, 0x00040002u, 2u, property.Id, 0u, 4u, property.Value.Type }
                     .SelectMany(BitConverter.GetBytes);
                 writes.Add([.. header.Concat(data).Concat(new byte[4])]);
                 return true;
@@ -331,7 +328,7 @@ namespace FlashCap.Internal.PipeWire
 
         internal bool Matches(byte[] write)
         {
-            var control = ReadObject(write, 262146, out _).Single();
+            var control = ReadObject(write, 0x00040002, out _).Single();
             // Scaling and rounding hides float round-off: a write of 0.5 and a current value of
             // 0.4996 both round to 500, so they match.
             return values.TryGetValue(control.Key, out var current) &&
