@@ -19,7 +19,7 @@ internal sealed class PipeWireConnection : IDisposable
     /// </summary>
     private static readonly Lazy<bool> initialized = new(() =>
     {
-        PipeWireNative.pw_init(0, 0);
+        pw_init(0, 0);
         return true;
     });
 
@@ -245,7 +245,7 @@ internal sealed class PipeWireConnection : IDisposable
         }
         finally
         {
-            if (descriptor >= 0) PipeWireNative.close(descriptor);
+            if (descriptor >= 0) close(descriptor);
         }
     }
 
@@ -257,7 +257,7 @@ internal sealed class PipeWireConnection : IDisposable
         _ = initialized.Value;
         // The thread loop runs all callbacks on its own thread. From other threads, nodes, pending
         // and the stream are touched only under pw_thread_loop_lock.
-        loop = Require(PipeWireNative.pw_thread_loop_new("FlashCap camera", 0), "create loop");
+        loop = Require(pw_thread_loop_new("FlashCap camera", 0), "create loop");
         context = Require(pw_context_new(pw_thread_loop_get_loop(loop), 0, 0), "create context");
         if (usePortal)
         {
@@ -320,8 +320,7 @@ internal sealed class PipeWireConnection : IDisposable
                         int offset = checked((int)entry * 8);
                         uint id = (uint)Marshal.ReadInt32(values, offset);
                         uint permissions = (uint)Marshal.ReadInt32(values, offset + 4);
-                        bool allowed = (permissions & (PW_PERM_READ | PW_PERM_EXECUTE)) ==
-                            (PW_PERM_READ | PW_PERM_EXECUTE);
+                        bool allowed = (permissions & ReadExecute) == ReadExecute;
                         // The uint.MaxValue entry alone decides allowMetadata. Any other entry
                         // without both read and execute marks access as restricted.
                         if (id == uint.MaxValue)
@@ -346,8 +345,7 @@ internal sealed class PipeWireConnection : IDisposable
             {
                 // Globals lacking read or execute permission are skipped and never appear as
                 // cameras.
-                if ((permissions & (PW_PERM_READ | PW_PERM_EXECUTE)) ==
-                    (PW_PERM_READ | PW_PERM_EXECUTE)) AddNode(id, type, version, properties);
+                if ((permissions & ReadExecute) == ReadExecute) AddNode(id, type, version, properties);
             }
             catch (Exception exception) { Fail(exception); }
         };
@@ -680,7 +678,7 @@ internal sealed class PipeWireConnection : IDisposable
                 // below throws if both attempts return zero.
                 if (stream == 0) stream = CreateStream("FlashCap camera",
                     NodeTarget.Name(camera.NodeName), DefaultStreamFlags);
-                nint current = Require((nint)stream, "create stream");
+                nint current = Require(stream, "create stream");
                 streamListeners = new Listeners();
                 StreamStateChangedCallback onState = (_, previous, state, error) =>
                 {

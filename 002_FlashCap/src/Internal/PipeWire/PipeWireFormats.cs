@@ -5,8 +5,6 @@
  * every allowed size with every allowed rate, then drops duplicates. CreateFormatParameters writes
  * the same keys that Parse reads, through BuildObject.
  */
-#pragma warning disable CA1031
-
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,15 +18,18 @@ namespace FlashCap.Internal.PipeWire
 {
     internal static class PipeWireFormats
     {
-        internal const uint EnumFormat = 3;
-        internal const uint Format = 4;
-
         private const uint MediaType = 1;
         private const uint MediaSubtype = 2;
         private const uint VideoFormat = 0x00020001;
         private const uint VideoSize = 0x00020003;
         private const uint VideoRate = 0x00020004;
 
+        /// <summary>
+        /// Values of the media type and subtype properties: video, raw and JPEG.
+        /// </summary>
+        private const uint VideoMediaType = 2;
+        private const uint RawSubtype = 1;
+        private const uint JpegSubtype = 0x00020002;
 
         /// <summary>
         /// The first word is the body size; the copy adds the 8-byte prefix, and negative sizes or
@@ -73,7 +74,7 @@ namespace FlashCap.Internal.PipeWire
             // Gives up on formats with a DMA-BUF modifier, a media type value other than 2, or
             // sizes and rates that are not the two-word types 10 and 11.
             if (hasDmaBufModifier || !properties.TryGetValue(MediaType, out var media) ||
-                media.First != MediaSubtype ||
+                media.First != VideoMediaType ||
                 !properties.TryGetValue(MediaSubtype, out var subtype) ||
                 !properties.TryGetValue(VideoSize, out var sizes) || sizes.ElementType != 10 ||
                 !properties.TryGetValue(VideoRate, out var rates) || rates.ElementType != 11)
@@ -82,8 +83,8 @@ namespace FlashCap.Internal.PipeWire
             uint[] rawFormats;
             // Subtype 0x00020002 maps to JPEG and has no raw format list, so a single 0 makes the
             // loop run once. Subtype 1 needs a list of type-3 formats.
-            if (subtype.First == 0x00020002) rawFormats = [0];
-            else if (subtype.First == MediaType &&
+            if (subtype.First == JpegSubtype) rawFormats = [0];
+            else if (subtype.First == RawSubtype &&
                 properties.TryGetValue(VideoFormat, out var formats) &&
                 formats.ElementType == 3) rawFormats = [.. formats.Values.Select(value => value[0]).Distinct()];
             else return [];
@@ -92,7 +93,7 @@ namespace FlashCap.Internal.PipeWire
                 new List<PipeWireFormat>();
             foreach (var raw in rawFormats)
             {
-                var format = subtype.First == 0x00020002
+                var format = subtype.First == JpegSubtype
                     ? PixelFormats.JPEG
                     : raw switch {
                         4 => PixelFormats.YUYV,
@@ -297,7 +298,7 @@ namespace FlashCap.Internal.PipeWire
             var characteristics = format.Characteristics;
             var properties = new List<Property>
             {
-                new(MediaType, 3, MediaSubtype),
+                new(MediaType, 3, VideoMediaType),
                 new(MediaSubtype, 3, format.MediaSubtype),
                 new(VideoSize, 10, (uint)characteristics.Width, (uint)characteristics.Height),
                 new(VideoRate, 11,
@@ -305,7 +306,7 @@ namespace FlashCap.Internal.PipeWire
                     (uint)characteristics.FramesPerSecond.Denominator)
             };
             // Only the raw subtype, value 1, carries a format code; JPEG requests have none.
-            if (format.MediaSubtype == MediaType)
+            if (format.MediaSubtype == RawSubtype)
                 properties.Add(new(VideoFormat, 3, format.SpaFormat));
 
             return BuildObject(0x00040003, 3, [.. properties]);

@@ -15,7 +15,6 @@ namespace FlashCap.Internal.PipeWire;
 internal static class PipeWireNative
 {
     private const string Library = "libpipewire-0.3.so.0";
-    internal const uint ReadExecute = 320;   // PW_PERM_READ | X
 
     // Values from the PipeWire 0.3 and SPA 0.2 headers (pipewire/core.h, permission.h, node.h,
     // stream.h; spa/param/param.h, spa/buffer/buffer.h).
@@ -23,6 +22,7 @@ internal static class PipeWireNative
     internal const uint PW_ID_ANY = 0xffffffff;
     internal const uint PW_PERM_READ = 0x100;     // 0400
     internal const uint PW_PERM_EXECUTE = 0x40;   // 0100
+    internal const uint ReadExecute = PW_PERM_READ | PW_PERM_EXECUTE;
     internal const string PW_TYPE_INTERFACE_Node = "PipeWire:Interface:Node";
     internal const int PW_STREAM_STATE_STREAMING = 3;
     internal const int PW_DIRECTION_INPUT = 0;
@@ -160,7 +160,7 @@ internal static class PipeWireNative
     {
         var spa = Marshal.PtrToStructure<Interface>(registry);
         return Require(Marshal.GetDelegateForFunctionPointer<BindMethod>(Method(spa, 1))
-            .Invoke(spa.Data, id, "PipeWire:Interface:Node",
+            .Invoke(spa.Data, id, PW_TYPE_INTERFACE_Node,
                 Math.Min(version, 3u), UIntPtr.Zero), "bind camera node");
     }
     /// <summary>
@@ -168,7 +168,7 @@ internal static class PipeWireNative
     /// </summary>
     internal static void EnumFormats(nint node)
     {
-        EnumParams(node, 3u);
+        EnumParams(node, SPA_PARAM_EnumFormat);
     }
     /// <summary>
     /// Asks for every entry of the given id: it starts at index 0, uses a count of uint.MaxValue
@@ -191,7 +191,7 @@ internal static class PipeWireNative
         var spa = Marshal.PtrToStructure<Interface>(node);
         fixed (byte* ptr = pod)
             Check(Marshal.GetDelegateForFunctionPointer<SetParamMethod>(Method(spa, 3))
-                .Invoke(spa.Data, 2u, 0, (nint)ptr), "set camera control");
+                .Invoke(spa.Data, SPA_PARAM_Props, 0, (nint)ptr), "set camera control");
     }
     /// <summary>
     /// Requests every permission entry from index 0. Only the status of the call is checked here.
