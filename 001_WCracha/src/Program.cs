@@ -94,7 +94,6 @@ class Program
                 .FirstOrDefault();
             if (pick == null) continue;
             int n = 0, ok = 0; string info = "";
-            var descSrc = d; var characSrc = pick;
             void OnFrame(FlashCap.PixelBufferScope b)
             {
                 n++;
@@ -103,7 +102,7 @@ class Program
                 if (ok == 0) { try { using var bmp = SkiaSharp.SKBitmap.Decode(b.Buffer.ExtractImage()); if (bmp != null) { ok++; info = $"{bmp.Width}x{bmp.Height}"; } } catch (Exception ex) { info = ex.Message; } }
             }
             // The device captures for three seconds; the counters are printed only after it stops.
-            using var dev = await descSrc.OpenAsync(characSrc, OnFrame);
+            using var dev = await d.OpenAsync(pick, OnFrame);
             await dev.StartAsync();
             await System.Threading.Tasks.Task.Delay(3000);
             await dev.StopAsync();

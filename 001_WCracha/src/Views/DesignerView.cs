@@ -793,7 +793,7 @@ public class DesignerView : UserControl
         // The old controls are thrown away, so the numeric field references are cleared before new
         // ones may be made.
         _props.Children.Clear();
-        _nx = _ny = _nw = null; _nh = null;
+        _nx = _ny = _nw = _nh = null;
         var e = _surface.Selected;
         if (_t is null) return;
         // With nothing selected the panel shows the card's own settings.

@@ -21,8 +21,8 @@ public static class Dialogs
         // bar yields false.
         bool result=false;
         var win=new Window{Title="WCracha",Width=400,SizeToContent=SizeToContent.Height,CanResize=false,WindowStartupLocation=WindowStartupLocation.CenterOwner};
-        var yesBtn=UiKit.Btn(yes,()=>{result=true;win.Close();},null!,true,false);
-        var noBtn=UiKit.Btn(no,()=>win.Close(),null!,false,false);
+        var yesBtn=UiKit.Btn(yes,()=>{result=true;win.Close();},null,true,false);
+        var noBtn=UiKit.Btn(no,()=>win.Close(),null,false,false);
         win.Content=new StackPanel{Margin=new(24),Spacing=20,Children={new TextBlock{Text=message,TextWrapping=TextWrapping.Wrap,FontSize=14},
                 new StackPanel{HorizontalAlignment=HorizontalAlignment.Right,Orientation=Orientation.Horizontal,Spacing=8,Children={noBtn,yesBtn}}}};
         // Both ways finish only when the window closes, so result already holds the choice.
@@ -35,7 +35,7 @@ public static class Dialogs
         var owner=TopLevel.GetTopLevel(anchor)as Window;
         var win=new Window{Title="WCracha",Width=420,SizeToContent=SizeToContent.Height,CanResize=false,WindowStartupLocation=WindowStartupLocation.CenterOwner};
         win.Content=new StackPanel{Margin=new(24),Spacing=20,Children={new TextBlock{Text=message,TextWrapping=TextWrapping.Wrap,FontSize=14},
-                new StackPanel{HorizontalAlignment=HorizontalAlignment.Right,Orientation=Orientation.Horizontal,Children={UiKit.Btn("OK",()=>win.Close(),null!,true,false)}}}};
+                new StackPanel{HorizontalAlignment=HorizontalAlignment.Right,Orientation=Orientation.Horizontal,Children={UiKit.Btn("OK",()=>win.Close(),null,true,false)}}}};
         if(owner!=null)await win.ShowDialog(owner);else win.Show();
     }
 }

@@ -319,7 +319,6 @@ public static class UiKit
     /// <summary>Confirmação discreta — flyout fechando sozinho (2,5s).</summary>
     public static void Toast(Control anchor, string message)
     {
-        TopLevel.GetTopLevel(anchor);
         var f = new Flyout { Content = new TextBlock { Text = message, Margin = new Thickness(6) }, Placement = PlacementMode.Bottom };
         f.ShowAt(anchor);
         // The timer ticks on the UI thread, where closing the flyout is allowed.
